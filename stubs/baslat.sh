@@ -33,12 +33,12 @@ bekle_port 1433
 
 if [ -z "$DISPLAY" ]; then
   export DISPLAY=:99
-  pgrep -x Xvfb >/dev/null || { Xvfb :99 -screen 0 1280x800x24 >/dev/null 2>&1 & sleep 1; }
+  pgrep -x Xvfb >/dev/null || { rm -f /tmp/.X99-lock; Xvfb :99 -screen 0 1280x800x24 >/dev/null 2>&1 & sleep 1; }
 fi
 export PATH=$KOK/stubs:$PATH
 
 case $1 in
-  test) dotnet test --nologo tests/PriroTro.Tests ;;
+  test) dotnet build -v q --nologo src && dotnet test --nologo tests/PriroTro.Tests ;;
   program)
     pgrep -x trayer >/dev/null || { trayer --edge top --align right --widthtype request --height 28 >/dev/null 2>&1 & }
     dotnet build -f net48 -v q --nologo src
