@@ -6,13 +6,14 @@ public static class ServisYonetimi
 {
     private const string AD = "PriroTro";
 
-    public static void Kur()
+    public static int Kur()
     {
         var exeYolu = Environment.ProcessPath ?? "";
-        Sc($"create {AD} binPath= \"\\\"{exeYolu}\\\" --service\" start= auto DisplayName= \"Evvavo Intelligence Agent\"");
+        var kod = Sc($"create {AD} binPath= \"\\\"{exeYolu}\\\" --service\" start= auto DisplayName= \"Evvavo Intelligence Agent\"");
         Sc($"description {AD} \"Evvavo Intelligence merkez baglanti agenti\"");
         Sc($"failure {AD} reset= 60 actions= restart/5000/restart/5000/restart/5000");
         Sc($"start {AD}");
+        return kod;
     }
 
     public static void Kaldir()
@@ -24,8 +25,10 @@ public static class ServisYonetimi
     public static void YenidenKur()
     {
         Kaldir();
-        Thread.Sleep(800);
-        Kur();
+        // Çalışan servis durana kadar silme yalnız işaretlenir: kayıt kalkana kadar bekle (en çok 30 sn)
+        for (var i = 0; i < 60 && !ScCikti($"query {AD}").Contains("1060"); i++) Thread.Sleep(500);
+        var kod = Kur();
+        if (kod != 0) throw new InvalidOperationException($"Servis oluşturulamadı (sc.exe create çıkış kodu {kod}).");
     }
 
     public static void Durdur() => Sc($"stop {AD}");
@@ -35,7 +38,8 @@ public static class ServisYonetimi
     public static void YenidenBaslat()
     {
         Sc($"stop {AD}");
-        Thread.Sleep(900);
+        // Durdurma isteği hemen döner: servis gerçekten durana kadar bekle (en çok 30 sn)
+        for (var i = 0; i < 60 && ScCikti($"query {AD}").Contains("STOP_PENDING"); i++) Thread.Sleep(500);
         Sc($"start {AD}");
     }
 
@@ -65,7 +69,7 @@ public static class ServisYonetimi
         return (calisiyor, sure);
     }
 
-    private static void Sc(string args)
+    private static int Sc(string args)
     {
         try
         {
@@ -74,9 +78,11 @@ public static class ServisYonetimi
                 UseShellExecute = false,
                 CreateNoWindow = true,
             };
-            Process.Start(psi)?.WaitForExit();
+            using var p = Process.Start(psi);
+            p?.WaitForExit();
+            return p?.ExitCode ?? -1;
         }
-        catch (Exception ex) { Console.WriteLine($"sc.exe hatası: {ex.Message}"); }
+        catch (Exception ex) { Console.WriteLine($"sc.exe hatası: {ex.Message}"); return -1; }
     }
 
     private static string ScCikti(string args)

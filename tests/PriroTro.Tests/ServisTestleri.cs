@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace PriroTro.Tests;
 
 /// <summary>J5, J6, J7: servisin sc.exe yer tutucusuyla kurulması, servis modu ve tepsiden sonlandırma.</summary>
@@ -19,8 +21,10 @@ public class ServisTestleri
 
             ServisYonetimi.Durdur();
             Assert.False(ServisYonetimi.Calisiyor());
+            Assert.True(Ortak.Bekle(() => Process.GetProcessesByName("PriroTro").Length == 0));
             ServisYonetimi.Baslat();
             Assert.True(ServisYonetimi.Calisiyor());
+            Geciktir();
             ServisYonetimi.YenidenBaslat();
             Assert.True(ServisYonetimi.Calisiyor());
 
@@ -42,13 +46,31 @@ public class ServisTestleri
                 Assert.True(bitti);
             });
             Assert.False(ServisYonetimi.Calisiyor());
+
+            // Yeniden kurma, eski servis kaydı gerçekten silinene kadar bekler (test sürecinden
+            // kurulduğundan yeni kaydın binPath'i test sunucusudur: yalnız kaydın kendisine bakılır)
+            Assert.True(Ortak.Bekle(() => Process.GetProcessesByName("PriroTro").Length == 0));
+            ServisYonetimi.Baslat();
+            Assert.True(ServisYonetimi.Calisiyor());
+            Geciktir();
+            ServisYonetimi.YenidenKur();
+            string kayit = Path.GetDirectoryName(log)!;
+            Assert.True(Directory.Exists(kayit) && !File.Exists(Path.Combine(kayit, "silinecek")));
         }
         finally
         {
             Ortak.Calistir("--servis-kaldir");
             Ortak.ConfigSil();
         }
-        Assert.False(Directory.Exists(Path.GetDirectoryName(log)));
+        Assert.True(Ortak.Bekle(() => !Directory.Exists(Path.GetDirectoryName(log))));
+    }
+
+    /// <summary>Servis sürecini 2 sn askıya alır: durma isteğine ancak ondan sonra uyar (durmakta gecikir).</summary>
+    static void Geciktir()
+    {
+        var id = Process.GetProcessesByName("PriroTro").Single().Id;
+        Process.Start("kill", $"-STOP {id}")!.WaitForExit();
+        Process.Start("sh", $"-c \"sleep 2; kill -CONT {id}\"");
     }
 
     [Fact]
