@@ -25,8 +25,8 @@ public static class ServisYonetimi
     public static void YenidenKur()
     {
         Kaldir();
-        // Çalışan servis durana kadar silme yalnız işaretlenir: kayıt kalkana kadar bekle (en çok 30 sn)
-        for (var i = 0; i < 60 && !ScCikti($"query {AD}").Contains("1060"); i++) Thread.Sleep(500);
+        // Çalışan servis durana kadar silme yalnız işaretlenir: kayıt kalkana kadar bekle
+        SorguBekle(durum => !durum.Contains("1060"));
         var kod = Kur();
         if (kod != 0) throw new InvalidOperationException($"Servis oluşturulamadı (sc.exe create çıkış kodu {kod}).");
     }
@@ -38,8 +38,8 @@ public static class ServisYonetimi
     public static void YenidenBaslat()
     {
         Sc($"stop {AD}");
-        // Durdurma isteği hemen döner: servis gerçekten durana kadar bekle (en çok 30 sn)
-        for (var i = 0; i < 60 && ScCikti($"query {AD}").Contains("STOP_PENDING"); i++) Thread.Sleep(500);
+        // Durdurma isteği hemen döner: servis gerçekten durana kadar bekle
+        SorguBekle(durum => durum.Contains("STOP_PENDING"));
         Sc($"start {AD}");
     }
 
@@ -67,6 +67,12 @@ public static class ServisYonetimi
             catch { }
         }
         return (calisiyor, sure);
+    }
+
+    /// <summary>`sc query` çıktısı koşulu sağladıkça bekler (en çok 30 sn).</summary>
+    private static void SorguBekle(Func<string, bool> surdukce)
+    {
+        for (var i = 0; i < 60 && surdukce(ScCikti($"query {AD}")); i++) Thread.Sleep(500);
     }
 
     private static int Sc(string args)
