@@ -35,7 +35,7 @@ public static class ViewService
         if (!string.IsNullOrWhiteSpace(cfg.MikroDb))
             script = script.Replace("{{MIKRO_DB}}", cfg.MikroDb, StringComparison.Ordinal);
 
-        var batches = BolBatcler(script);
+        var batches = BatchlereBol(script);
         int ok = 0, hata = 0;
         var hatalar = new List<string>();
 
@@ -129,7 +129,7 @@ public static class ViewService
     }
 
     /// <summary>Script'i GO ile ayrılan batch'lere böler (öndeki -- yorum satırları kalır).</summary>
-    private static List<string> BolBatcler(string script)
+    private static List<string> BatchlereBol(string script)
     {
         var batches = new List<string>();
         var cur = new StringBuilder();
