@@ -42,10 +42,10 @@ public class AgentConfig
         {
             // Eski kayıtlar: MerkezUrl'den al
             if (!string.IsNullOrWhiteSpace(MerkezUrl) &&
-                Uri.TryCreate(MerkezUrl, UriKind.Absolute, out var _u))
+                Uri.TryCreate(MerkezUrl, UriKind.Absolute, out var uri))
             {
                 // Portu koru: özel port kurulumlarında host'a ":port" eklenir.
-                return _u.IsDefaultPort ? _u.Host : $"{_u.Host}:{_u.Port}";
+                return uri.IsDefaultPort ? uri.Host : $"{uri.Host}:{uri.Port}";
             }
             return "api.merkez.example:1453";
         }
@@ -85,10 +85,10 @@ public class AgentConfig
         try
         {
             byte[] data = File.ReadAllBytes(yol);
-            byte[] toGo = data;
+            byte[] acikVeri = data;
             if (OperatingSystem.IsWindows())
-                toGo = ProtectedData.Unprotect(data, null, DataProtectionScope.LocalMachine);
-            var json = System.Text.Encoding.UTF8.GetString(toGo);
+                acikVeri = ProtectedData.Unprotect(data, null, DataProtectionScope.LocalMachine);
+            var json = System.Text.Encoding.UTF8.GetString(acikVeri);
             return JsonSerializer.Deserialize<AgentConfig>(json);
         }
         catch { return null; }
