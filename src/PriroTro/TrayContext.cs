@@ -148,15 +148,15 @@ public sealed class TrayContext : ApplicationContext
                     yol.CloseAllFigures();
                     g.FillPath(arka, yol);
                 }
-                using var kalem = new System.Drawing.Font("Segoe UI", 16, System.Drawing.FontStyle.Bold,
-                                                          System.Drawing.GraphicsUnit.Pixel);
+                using var yaziTipi = new System.Drawing.Font("Segoe UI", 16, System.Drawing.FontStyle.Bold,
+                                                             System.Drawing.GraphicsUnit.Pixel);
                 using var siyahFircasi = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(235, 0, 0, 0));
                 using var bicim = new System.Drawing.StringFormat
                 {
                     Alignment = System.Drawing.StringAlignment.Center,
                     LineAlignment = System.Drawing.StringAlignment.Center
                 };
-                g.DrawString("AI", kalem, siyahFircasi, new System.Drawing.RectangleF(0, -1, 32, 32), bicim);
+                g.DrawString("AI", yaziTipi, siyahFircasi, new System.Drawing.RectangleF(0, -1, 32, 32), bicim);
             }
             return System.Drawing.Icon.FromHandle(bmp.GetHicon());
         }
